@@ -13,7 +13,7 @@ build:
 	done
 
 test: build
-	LD_PRELOAD=$(CURDIR)/$(TEST_OUT)/libkernel32.so xvfb-run -a dotnet test tests/TunesGoSevice.Tests --no-build
+	LD_PRELOAD=$(CURDIR)/$(TEST_OUT)/libkernel32.so xvfb-run -a -s -noreset dotnet test tests/TunesGoSevice.Tests --no-build
 
 run: build
 	LD_PRELOAD=$(CURDIR)/$(OUT)/libkernel32.so mono $(OUT)/TunesGoSevice.exe
