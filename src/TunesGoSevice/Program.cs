@@ -136,8 +136,8 @@ namespace TunesGoSevice
         }
 
         /// <summary>
-        /// Defaults to 1 (enabled) when the value is not a DWORD or reading it raises a
-        /// SecurityException.
+        /// Defaults to 1 (enabled) when the key or the value is missing, the value is not a DWORD or
+        /// reading it raises a SecurityException.
         /// </summary>
         private static int ReadRunWithiTunesFromReg()
         {
@@ -151,8 +151,8 @@ namespace TunesGoSevice
             {
                 rklm = Registry.LocalMachine;
                 subKey = rklm.OpenSubKey(regsubkeyName);
-                obj = subKey.GetValue(regValue);
-                kind = subKey.GetValueKind(regValue);
+                obj = subKey == null ? null : subKey.GetValue(regValue);
+                kind = obj == null ? RegistryValueKind.Unknown : subKey.GetValueKind(regValue);
                 if (kind == RegistryValueKind.DWord)
                 {
                     reg = int.Parse(obj.ToString());

@@ -109,17 +109,20 @@ namespace TunesGoSevice.Tests
         [Fact]
         public void TheSettingAllowsTheStartOnlyWhenItIsNotADwordZero()
         {
+            OpenPlayer();
+            SetSetting(0, RegistryValueKind.DWord);
+            Assert.Empty(Tick());
+
+            SetSetting("0", RegistryValueKind.String);
+            Assert.Single(Tick());
+
+            // A missing key allows it too, in a new session.
+            Dispose();
             using (RegistryKey software = Registry.LocalMachine.CreateSubKey("SOFTWARE"))
             {
                 software.DeleteSubKeyTree(@"Elvador\iMusic", false);
             }
             OpenPlayer();
-            Assert.Empty(Tick());
-
-            SetSetting(0, RegistryValueKind.DWord);
-            Assert.Empty(Tick());
-
-            SetSetting("0", RegistryValueKind.String);
             Assert.Single(Tick());
         }
 
