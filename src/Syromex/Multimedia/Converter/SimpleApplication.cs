@@ -50,12 +50,12 @@ namespace Syromex.Multimedia.Converter
 
         /// <summary>
         /// The flag is set first so the loop stops after its current message even if the post
-        /// fails. Posting WM_QUIT (18) wakes a thread that is blocked in WaitMessage.
+        /// fails. Posting WM_QUIT wakes a thread that is blocked in WaitMessage.
         /// </summary>
         public static void Exit()
         {
             terminated = true;
-            NativeMethods.PostThreadMessage(mainThreadId, 18, 0, 0);
+            NativeMethods.PostThreadMessage(mainThreadId, NativeMethods.WM_QUIT, 0, 0);
         }
 
         /// <summary>
@@ -65,9 +65,8 @@ namespace Syromex.Multimedia.Converter
         public static void HandleMessage()
         {
             NativeMethods.MSG lpmsg = default(NativeMethods.MSG);
-            // The last argument is PM_NOREMOVE (0), so the message stays queued for the GetMessage
-            // call below.
-            if (!NativeMethods.PeekMessage(ref lpmsg, NativeMethods.NullHandleRef, 0, 0, 0))
+            // With PM_NOREMOVE the message stays queued for the GetMessage call below.
+            if (!NativeMethods.PeekMessage(ref lpmsg, NativeMethods.NullHandleRef, 0, 0, NativeMethods.PM_NOREMOVE))
             {
                 OnIdle(EventArgs.Empty);
                 NativeMethods.WaitMessage();
@@ -87,7 +86,7 @@ namespace Syromex.Multimedia.Converter
             }
             // WM_QUIT ends the loop instead of being dispatched. Other messages are translated
             // before dispatch so that key messages also produce character messages.
-            if (lpmsg.message != 18)
+            if (lpmsg.message != NativeMethods.WM_QUIT)
             {
                 NativeMethods.TranslateMessage(ref lpmsg);
                 if (!flag)
