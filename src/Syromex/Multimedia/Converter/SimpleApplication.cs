@@ -75,8 +75,8 @@ namespace Syromex.Multimedia.Converter
             // Thread messages have no window, so they and messages for ANSI windows use the A
             // variants. Messages for Unicode windows use the W variants, which keeps text
             // parameters in the encoding the window expects.
-            bool flag = lpmsg.hwnd != IntPtr.Zero && NativeMethods.IsWindowUnicode(new HandleRef(null, lpmsg.hwnd));
-            if (!flag)
+            bool unicodeWindow = lpmsg.hwnd != IntPtr.Zero && NativeMethods.IsWindowUnicode(new HandleRef(null, lpmsg.hwnd));
+            if (!unicodeWindow)
             {
                 NativeMethods.GetMessageA(ref lpmsg, NativeMethods.NullHandleRef, 0, 0);
             }
@@ -89,7 +89,7 @@ namespace Syromex.Multimedia.Converter
             if (lpmsg.message != NativeMethods.WM_QUIT)
             {
                 NativeMethods.TranslateMessage(ref lpmsg);
-                if (!flag)
+                if (!unicodeWindow)
                 {
                     NativeMethods.DispatchMessageA(ref lpmsg);
                 }
@@ -148,26 +148,26 @@ namespace Syromex.Multimedia.Converter
             add
             {
                 System.Threading.ThreadExceptionEventHandler threadExceptionEventHandler = threadExceptionHandler;
-                System.Threading.ThreadExceptionEventHandler value2;
+                System.Threading.ThreadExceptionEventHandler previous;
                 do
                 {
-                    value2 = threadExceptionEventHandler;
-                    System.Threading.ThreadExceptionEventHandler value3 = (System.Threading.ThreadExceptionEventHandler)Delegate.Combine(value2, value);
-                    threadExceptionEventHandler = System.Threading.Interlocked.CompareExchange<System.Threading.ThreadExceptionEventHandler>(ref threadExceptionHandler, value3, value2);
+                    previous = threadExceptionEventHandler;
+                    System.Threading.ThreadExceptionEventHandler combined = (System.Threading.ThreadExceptionEventHandler)Delegate.Combine(previous, value);
+                    threadExceptionEventHandler = System.Threading.Interlocked.CompareExchange<System.Threading.ThreadExceptionEventHandler>(ref threadExceptionHandler, combined, previous);
                 }
-                while ((object)threadExceptionEventHandler != (object)value2);
+                while ((object)threadExceptionEventHandler != (object)previous);
             }
             remove
             {
                 System.Threading.ThreadExceptionEventHandler threadExceptionEventHandler = threadExceptionHandler;
-                System.Threading.ThreadExceptionEventHandler value2;
+                System.Threading.ThreadExceptionEventHandler previous;
                 do
                 {
-                    value2 = threadExceptionEventHandler;
-                    System.Threading.ThreadExceptionEventHandler value3 = (System.Threading.ThreadExceptionEventHandler)Delegate.Remove(value2, value);
-                    threadExceptionEventHandler = System.Threading.Interlocked.CompareExchange<System.Threading.ThreadExceptionEventHandler>(ref threadExceptionHandler, value3, value2);
+                    previous = threadExceptionEventHandler;
+                    System.Threading.ThreadExceptionEventHandler remaining = (System.Threading.ThreadExceptionEventHandler)Delegate.Remove(previous, value);
+                    threadExceptionEventHandler = System.Threading.Interlocked.CompareExchange<System.Threading.ThreadExceptionEventHandler>(ref threadExceptionHandler, remaining, previous);
                 }
-                while ((object)threadExceptionEventHandler != (object)value2);
+                while ((object)threadExceptionEventHandler != (object)previous);
             }
         }
 
@@ -176,26 +176,26 @@ namespace Syromex.Multimedia.Converter
             add
             {
                 EventHandler eventHandler = idleHandler;
-                EventHandler value2;
+                EventHandler previous;
                 do
                 {
-                    value2 = eventHandler;
-                    EventHandler value3 = (EventHandler)Delegate.Combine(value2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref idleHandler, value3, value2);
+                    previous = eventHandler;
+                    EventHandler combined = (EventHandler)Delegate.Combine(previous, value);
+                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref idleHandler, combined, previous);
                 }
-                while ((object)eventHandler != (object)value2);
+                while ((object)eventHandler != (object)previous);
             }
             remove
             {
                 EventHandler eventHandler = idleHandler;
-                EventHandler value2;
+                EventHandler previous;
                 do
                 {
-                    value2 = eventHandler;
-                    EventHandler value3 = (EventHandler)Delegate.Remove(value2, value);
-                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref idleHandler, value3, value2);
+                    previous = eventHandler;
+                    EventHandler remaining = (EventHandler)Delegate.Remove(previous, value);
+                    eventHandler = System.Threading.Interlocked.CompareExchange<EventHandler>(ref idleHandler, remaining, previous);
                 }
-                while ((object)eventHandler != (object)value2);
+                while ((object)eventHandler != (object)previous);
             }
         }
 
@@ -323,8 +323,8 @@ namespace Syromex.Multimedia.Converter
                 }
                 // The demand applies only to file paths. A non-file URI names no local path to
                 // demand discovery for.
-                Uri uri2 = new Uri(executablePath);
-                if (uri2.Scheme == "file")
+                Uri executableUri = new Uri(executablePath);
+                if (executableUri.Scheme == "file")
                 {
                     new FileIOPermission(FileIOPermissionAccess.PathDiscovery, executablePath).Demand();
                 }
@@ -372,10 +372,10 @@ namespace Syromex.Multimedia.Converter
                                 string @namespace = appMainType.Namespace;
                                 if (!string.IsNullOrEmpty(@namespace))
                                 {
-                                    int num = @namespace.IndexOf(".");
-                                    if (num != -1)
+                                    int firstDot = @namespace.IndexOf(".");
+                                    if (firstDot != -1)
                                     {
-                                        companyName = @namespace.Substring(0, num);
+                                        companyName = @namespace.Substring(0, firstDot);
                                     }
                                     else
                                     {
@@ -433,13 +433,13 @@ namespace Syromex.Multimedia.Converter
                                 string @namespace = appMainType.Namespace;
                                 if (!string.IsNullOrEmpty(@namespace))
                                 {
-                                    int num = @namespace.LastIndexOf(".");
+                                    int lastDot = @namespace.LastIndexOf(".");
                                     // The second test rejects a namespace that ends in '.', which
                                     // would otherwise give an empty name. In that case the whole
                                     // namespace is used instead.
-                                    if (num != -1 && num < @namespace.Length - 1)
+                                    if (lastDot != -1 && lastDot < @namespace.Length - 1)
                                     {
-                                        productName = @namespace.Substring(num + 1);
+                                        productName = @namespace.Substring(lastDot + 1);
                                     }
                                     else
                                     {
