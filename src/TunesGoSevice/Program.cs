@@ -105,11 +105,7 @@ namespace TunesGoSevice
 
         private static bool TunesGoHasLauch()
         {
-            Process[] FindTunesGo;
-
-            FindTunesGo = Process.GetProcessesByName(processDescraption);
-
-            return FindTunesGo.Length > 0;
+            return Process.GetProcessesByName(processDescraption).Length > 0;
         }
 
         private static bool TunesGoRunWithiTunes
