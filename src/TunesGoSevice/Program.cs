@@ -24,8 +24,8 @@ namespace TunesGoSevice
 
         private static long timeout = 0;
 
-        private static string processDescraption = "iMusic";
-        private static string processName = "iMusic.exe";
+        private static string processName = "iMusic";
+        private static string executableName = "iMusic.exe";
 
         /// <summary>
         /// 应用程序的主入口点。
@@ -105,7 +105,7 @@ namespace TunesGoSevice
 
         private static bool TunesGoHasLauch()
         {
-            return Process.GetProcessesByName(processDescraption).Length > 0;
+            return Process.GetProcessesByName(processName).Length > 0;
         }
 
         private static bool TunesGoRunWithiTunes
@@ -119,7 +119,7 @@ namespace TunesGoSevice
 
         private static void LauchTunesGo()
         {
-            string iTunesGoPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), processName);
+            string iTunesGoPath = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), executableName);
 
             if (File.Exists(iTunesGoPath))
             {
